@@ -1,0 +1,9 @@
+using System.Windows;
+
+namespace Flaschenzug_WPF;
+
+// ##############################################################
+
+public partial class App : Application
+{
+}
