@@ -135,16 +135,17 @@ namespace BrickDaemon
                     leds[uid] = new[] { Arg(0), Arg(1) };
                     break;
                 case "ClearDisplay":
-                    foreach (char[] row in lcd)
+                    foreach (char[] chars in lcd)
                     {
-                        Array.Fill(row, ' ');
+                        Array.Fill(chars, ' ');
                     }
                     break;
                 case "WriteLine":
                     string text = words.Length > 4 ? words[4] : "";
-                    for (int i = 0; i < text.Length && Arg(1) + i < 20; i++)
+                    int row = Arg(0), column = Arg(1);
+                    for (int i = 0; i < text.Length && column + i < 20; i++)
                     {
-                        lcd[Arg(0)][Arg(1) + i] = text[i];
+                        lcd[row][column + i] = text[i];
                     }
                     break;
                 case "BacklightOn":

@@ -35,16 +35,24 @@ namespace Flaschenzug.Tests
                 }
             };
             daemon.BeginOutputReadLine();
-            WaitFor("localhost:4223");
-            program = Start("Flaschenzug_Console.dll", "");
-            WaitFor("|In: IS State: SS    |", "|Step: 0             |");
+            try
+            {
+                WaitFor("localhost:4223");
+                program = Start("Flaschenzug_Console.dll", "");
+                WaitFor("|In: IS State: SS    |", "|Step: 0             |");
+            }
+            catch
+            {
+                Dispose();
+                throw;
+            }
         }
 
         public void Dispose()
         {
-            program.Kill();
+            program?.Kill();
             daemon.Kill();
-            program.WaitForExit();
+            program?.WaitForExit();
             daemon.WaitForExit();
         }
 
@@ -102,18 +110,14 @@ namespace Flaschenzug.Tests
         }
 
         [Fact]
-        public void StartsStoppedAndEnterDisablesTheMotor()
+        public void StartsStopped()
         {
             Assert.Equal("Press enter to exit", program.StandardOutput.ReadLine());
             WaitFor("backlight on; LEDs vP1 off off, vRp on off; motor disabled at 0 (800 mA, 1/8 step, max 500 steps/s, ramping 1000/1000)");
-
-            program.StandardInput.WriteLine();
-            Assert.True(program.WaitForExit(5000));
-            WaitFor("motor disabled at 0");
         }
 
         [Fact]
-        public void LowersToTheBottomThenShowsAndClearsThePaths()
+        public void LowersToTheBottomShowsAndClearsThePathsThenEnterDisablesTheMotor()
         {
             Press("vP1", "R");
             WaitFor("|In: IU  State: SB   |", "LEDs vP1 off on, vRp off off; motor enabled, driving backward to -16000");
@@ -126,6 +130,10 @@ namespace Flaschenzug.Tests
             WaitFor("|In: IL State: SS    |", "|Kraftweg: 125.7 cm  |", "|Lastweg : 8.9 cm    |", "vRp on on");
             Press("vRp", "R");
             WaitFor("|In: IK State: SS    |", "|                    |\n|                    |\n+", "vRp on off");
+
+            program.StandardInput.WriteLine();
+            Assert.True(program.WaitForExit(5000));
+            WaitFor("motor disabled at -16000");
         }
 
         [Fact]
@@ -136,6 +144,7 @@ namespace Flaschenzug.Tests
             Press("vRp", "L");
             WaitFor("|In: IS State: SS    |", "motor enabled, stopped at ");
             string stopped = screens[seen].Split("stopped at ")[1].Split(' ')[0];
+            Assert.NotEqual("-16000", stopped);
             WaitFor("|Step: " + stopped + " ");
             PressChangesNothing("vRp", "L");
             Assert.Contains("stopped at " + stopped + " ", screens.Last());
