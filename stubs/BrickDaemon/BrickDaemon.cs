@@ -57,7 +57,8 @@ namespace BrickDaemon
             new Thread(() => Accept(listener)) { IsBackground = true }.Start();
             new Thread(Clock) { IsBackground = true }.Start();
             Console.WriteLine("Brick Daemon stand-in on localhost:" + PORT + ", clock x" + speed);
-            Console.WriteLine("Commands: press UID L|R (UIDs " + string.Join(", ", leds.Keys) + "), distance MM");
+            string commands = "Commands: press UID L|R (UIDs " + string.Join(", ", leds.Keys) + "), distance MM";
+            Console.WriteLine(commands);
 
             string line;
             while ((line = Console.ReadLine()) != null)
@@ -77,7 +78,7 @@ namespace BrickDaemon
                     }
                     else
                     {
-                        Console.WriteLine("Commands: press UID L|R, distance MM");
+                        Console.WriteLine(commands);
                     }
                 }
             }

@@ -3,7 +3,6 @@ namespace Flaschenzug.Tests
     using System;
     using System.Collections.Generic;
     using System.Diagnostics;
-    using System.IO;
     using System.Linq;
     using System.Threading;
     using Xunit;
@@ -143,11 +142,18 @@ namespace Flaschenzug.Tests
             WaitFor("|Step: -");
             Press("vRp", "L");
             WaitFor("|In: IS State: SS    |", "motor enabled, stopped at ");
-            string stopped = screens[seen].Split("stopped at ")[1].Split(' ')[0];
+            string stopped;
+            lock (screens)
+            {
+                stopped = screens[seen].Split("stopped at ")[1].Split(' ')[0];
+            }
             Assert.NotEqual("-16000", stopped);
             WaitFor("|Step: " + stopped + " ");
             PressChangesNothing("vRp", "L");
-            Assert.Contains("stopped at " + stopped + " ", screens.Last());
+            lock (screens)
+            {
+                Assert.Contains("stopped at " + stopped + " ", screens.Last());
+            }
 
             Press("vP1", "L");
             WaitFor("|In: ID   State: SF  |", "LEDs vP1 on off, vRp off off; motor enabled, driving forward to 0");
