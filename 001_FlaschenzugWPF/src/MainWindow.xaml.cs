@@ -99,9 +99,10 @@ public partial class MainWindow : Window
                 UpdateImage(imageStopAktiv, false);
                 UpdateImage(imageBerechnungAktiv, false);
 
-                // The drive target matches the position that PositionReachedCB turns into IMAX.
-                stepper.SetTargetPosition(MIN_STEPS);
+                // The drive target matches the position that PositionReachedCB turns into IMAX. It
+                // is set after the drive, which would replace it.
                 stepper.DriveBackward();
+                stepper.SetTargetPosition(MIN_STEPS);
                 break;
 
             case CAutomat.TypeOutput.OF:    // linksdrehung (nach oben)
@@ -116,8 +117,8 @@ public partial class MainWindow : Window
                 dualButton1.SetLEDState(2, 3);
                 dualButton2.SetLEDState(3, 3);
 
-                stepper.SetTargetPosition(0);
                 stepper.DriveForward();
+                stepper.SetTargetPosition(0);
                 break;
 
             case CAutomat.TypeOutput.OS:    // stehenbleiben

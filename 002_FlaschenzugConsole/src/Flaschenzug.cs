@@ -216,9 +216,9 @@ namespace Flaschenzug_Console
                     button2.SetLEDState(3, 3);
                     stepper.Enable();
                     // The targets MIN_STEPS and 0 are the exact positions PositionReachedCB checks
-                    // to raise IMAX or IMIN.
-                    stepper.SetTargetPosition(MIN_STEPS);
+                    // to raise IMAX or IMIN. Each is set after the drive, which would replace it.
                     stepper.DriveBackward();
+                    stepper.SetTargetPosition(MIN_STEPS);
                     break;
 
                 case CAutomat.TypeOutput.OF:
@@ -226,8 +226,8 @@ namespace Flaschenzug_Console
                     button1.SetLEDState(2, 3);
                     button2.SetLEDState(3, 3);
                     stepper.Enable();
-                    stepper.SetTargetPosition(0);
                     stepper.DriveForward();
+                    stepper.SetTargetPosition(0);
                     break;
 
                 case CAutomat.TypeOutput.OS:
@@ -444,6 +444,7 @@ namespace Flaschenzug_Console
             Console.ReadLine();
 
             stepper.SetSpeedRamping(1000, 1000); //Wenn der Motor am Anschlag ist, soll dieser stoppen, ohne über diesen zu überschreiten
+            stepper.Stop();
 
             Thread.Sleep(500); //for safety
 

@@ -45,6 +45,7 @@ namespace BrickDaemon
         static double position = 0;
         static int target = 0;
         static int direction = 0; // 1 forward, -1 backward, 0 stopped
+        static bool toTarget = false; // driving to target, else free running until Stop
 
         static void Main(string[] args)
         {
@@ -183,11 +184,15 @@ namespace BrickDaemon
                     break;
                 case "SetTargetPosition":
                     target = Arg(0);
+                    toTarget = true;
+                    direction = target >= position ? 1 : -1;
                     break;
                 case "DriveForward":
+                    toTarget = false;
                     direction = 1;
                     break;
                 case "DriveBackward":
+                    toTarget = false;
                     direction = -1;
                     break;
                 case "Stop":
@@ -227,7 +232,7 @@ namespace BrickDaemon
                     if (enabled && direction != 0)
                     {
                         double next = position + direction * maxVelocity * dt / 1000;
-                        if ((target - position) * direction >= 0 && (next - target) * direction >= 0)
+                        if (toTarget && (next - target) * direction >= 0)
                         {
                             position = target;
                             direction = 0;
@@ -243,7 +248,7 @@ namespace BrickDaemon
                     {
                         allDataElapsed = 0;
                         bool moving = enabled && direction != 0;
-                        Broadcast(UID_STEPPER, "AllData", moving ? maxVelocity : 0, (int)position, moving ? target - (int)position : 0, 0, 0, 0);
+                        Broadcast(UID_STEPPER, "AllData", moving ? maxVelocity : 0, (int)position, moving && toTarget ? target - (int)position : 0, 0, 0, 0);
                     }
                     distanceElapsed += dt;
                     if (distancePeriod > 0 && distanceElapsed >= distancePeriod)
@@ -267,7 +272,7 @@ namespace BrickDaemon
             string border = "+" + new string('-', 20) + "+\n";
             string motor = !enabled ? "disabled at " + (int)position
                 : direction == 0 ? "enabled, stopped at " + (int)position
-                : "enabled, driving " + (direction > 0 ? "forward" : "backward") + " to " + target;
+                : "enabled, driving " + (direction > 0 ? "forward" : "backward") + (toTarget ? " to " + target : "");
             return border + string.Concat(lcd.Select(row => "|" + new string(row) + "|\n")) + border
                 + "backlight " + (backlight ? "on" : "off")
                 + "; LEDs " + string.Join(", ", leds.Select(b => b.Key + " " + string.Join(" ", b.Value.Select(l => l == 2 ? "on" : "off"))))
