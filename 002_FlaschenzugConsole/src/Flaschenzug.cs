@@ -11,15 +11,14 @@ namespace Flaschenzug_Console
         /// leads to SS, so unexpected inputs while moving end in stop. Example: SF with IU gives
         /// SS.
         /// </summary>
-        public TypeState functionF(CAutomat.TypeInput Input, TypeState State)
+        public TypeState functionF(TypeInput Input, TypeState State)
         {
             TypeState state = TypeState.SS;
             switch (State)
             {
                 case TypeState.SF:
                     {
-                        TypeInput input = Input;
-                        switch (input)
+                        switch (Input)
                         {
                             case TypeInput.ID:
                                 return TypeState.SF;
@@ -34,8 +33,7 @@ namespace Flaschenzug_Console
                     }
                 case TypeState.SB:
                     {
-                        TypeInput input = Input;
-                        switch (input)
+                        switch (Input)
                         {
                             case TypeInput.IS:
                                 return TypeState.SS;
@@ -83,8 +81,7 @@ namespace Flaschenzug_Console
             {
                 case TypeState.SF:
                     {
-                        TypeInput input = Input;
-                        switch (input)
+                        switch (Input)
                         {
                             case TypeInput.ID:
                                 return TypeOutput.OF;
@@ -99,8 +96,7 @@ namespace Flaschenzug_Console
                     }
                 case TypeState.SB:
                     {
-                        TypeInput input = Input;
-                        switch (input)
+                        switch (Input)
                         {
                             case TypeInput.IS:
                                 return TypeOutput.OS;
@@ -416,7 +412,7 @@ namespace Flaschenzug_Console
             stepper.SetMotorCurrent(800);
 
             // getSK divides by 1600, so the step count it reads depends on this step mode.
-            stepper.SetStepMode((byte)BrickStepper.STEP_MODE_EIGHTH_STEP);
+            stepper.SetStepMode(BrickStepper.STEP_MODE_EIGHTH_STEP);
             stepper.SetMaxVelocity(500);
 
             stepper.SetSpeedRamping(1000, 1000);
