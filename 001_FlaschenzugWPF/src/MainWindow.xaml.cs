@@ -190,9 +190,9 @@ public partial class MainWindow : Window
 
     void StateChanged1CB(BrickletDualButton sender, byte buttonL, byte buttonR, byte ledL, byte ledR)
     {
-        // 0 means pressed. Each change reports both buttons, so a held button's branch runs again
-        // when the other changes.
-        if (buttonL == 0)
+        // Each change reports both buttons, so a held button's branch runs again when the other
+        // changes.
+        if (buttonL == BrickletDualButton.BUTTON_STATE_PRESSED)
         {
             UpdateTextBox(textBoxButton1L, "byte buttonL: " + buttonL);
             // Up is allowed only when stopped and below the top. currentP can be up to one
@@ -210,7 +210,7 @@ public partial class MainWindow : Window
             UpdateTextBox(textBoxButton1L, "byte buttonL: " + buttonL);
         }
 
-        if (buttonR == 0)
+        if (buttonR == BrickletDualButton.BUTTON_STATE_PRESSED)
         {
             UpdateTextBox(textBoxButton1R, "byte buttonR: " + buttonR);
             if (state == CAutomat.TypeState.SS && currentP > MIN_STEPS)
@@ -226,9 +226,9 @@ public partial class MainWindow : Window
         }
     }
 
-    void StateChanced2CB(BrickletDualButton sender, byte buttonL, byte buttonR, byte ledL, byte ledR)
+    void StateChanged2CB(BrickletDualButton sender, byte buttonL, byte buttonR, byte ledL, byte ledR)
     {
-        if (buttonL == 0)
+        if (buttonL == BrickletDualButton.BUTTON_STATE_PRESSED)
         {
             UpdateTextBox(textBoxButton2L, "byte buttonL: " + buttonL);
             // IS is only sent while moving.
@@ -243,7 +243,7 @@ public partial class MainWindow : Window
             UpdateTextBox(textBoxButton2L, "byte buttonL: " + buttonL);
         }
 
-        if (buttonR == 0)
+        if (buttonR == BrickletDualButton.BUTTON_STATE_PRESSED)
         {
             UpdateTextBox(textBoxButton2R, "byte buttonR: " + buttonR);
             if (state == CAutomat.TypeState.SS)
@@ -360,7 +360,7 @@ public partial class MainWindow : Window
         dualButton2.SetLEDState(2, 3);
 
         stepper.SetMotorCurrent(800);
-        stepper.SetStepMode(8);
+        stepper.SetStepMode(BrickStepper.STEP_MODE_EIGHTH_STEP);
         stepper.SetMaxVelocity(500);
         stepper.SetSpeedRamping(1000, 1000);
         stepper.SetAllDataPeriod(1000);
@@ -371,7 +371,7 @@ public partial class MainWindow : Window
 
         // Handlers are attached only after the motor is configured and enabled.
         dualButton1.StateChangedCallback += StateChanged1CB;
-        dualButton2.StateChangedCallback += StateChanced2CB;
+        dualButton2.StateChangedCallback += StateChanged2CB;
         stepper.PositionReachedCallback  += PositionReachedCB;
         stepper.AllDataCallback          += AllDataCB;
         distanceIR.DistanceCallback      += DistanceCB;
