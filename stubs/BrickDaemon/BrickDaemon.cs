@@ -38,7 +38,7 @@ namespace BrickDaemon
         static double distanceElapsed = 0;
 
         // Stepper
-        static int motorCurrent, stepMode, maxVelocity, acceleration, deacceleration;
+        static int motorCurrent, stepMode, maxVelocity, acceleration, deceleration;
         static long allDataPeriod = 0;
         static double allDataElapsed = 0;
         static bool enabled = false;
@@ -170,7 +170,7 @@ namespace BrickDaemon
                     break;
                 case "SetSpeedRamping":
                     acceleration = Arg(0);
-                    deacceleration = Arg(1);
+                    deceleration = Arg(1);
                     break;
                 case "SetAllDataPeriod":
                     allDataPeriod = Arg(0);
@@ -277,7 +277,7 @@ namespace BrickDaemon
                 + "backlight " + (backlight ? "on" : "off")
                 + "; LEDs " + string.Join(", ", leds.Select(b => b.Key + " " + string.Join(" ", b.Value.Select(l => l == 2 ? "on" : "off"))))
                 + "; motor " + motor + " (" + motorCurrent + " mA, 1/" + stepMode + " step, max " + maxVelocity
-                + " steps/s, ramping " + acceleration + "/" + deacceleration + ")\n";
+                + " steps/s, ramping " + acceleration + "/" + deceleration + ")\n";
         }
     }
 }

@@ -211,9 +211,9 @@ namespace Tinkerforge
             Send("SetMaxVelocity", velocity);
         }
 
-        public void SetSpeedRamping(int acceleration, int deacceleration)
+        public void SetSpeedRamping(int acceleration, int deceleration)
         {
-            Send("SetSpeedRamping", acceleration, deacceleration);
+            Send("SetSpeedRamping", acceleration, deceleration);
         }
 
         public void SetAllDataPeriod(long period)
